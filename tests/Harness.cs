@@ -23,7 +23,7 @@ public sealed class Harness : IDisposable {
 	Socket client;
 	readonly List<byte> received = new List<byte>();
 
-	public Harness(bool accept = true) {
+	public Harness(bool accept = true, bool listen = true) {
 		// Main keeps the port in 16 bits.
 		for (port = 20000; ; port++) {
 			try {
@@ -44,6 +44,7 @@ public sealed class Harness : IDisposable {
 		Loader.Clear();
 		Props.Set("host", "127.0.0.1");
 		Props.Set("port", port);
+		if (!listen) listener.Stop();
 		Frames(1);
 		if (accept) Accept();
 	}

@@ -60,7 +60,7 @@ public class JobTests {
 		using var server = new Harness();
 		assets.files["a.png"] = Harness.Png("Loading");
 		server.Send(PacketType.gui, "a", (short)-1, Harness.Map("type", "Image", "image", "a.png"));
-		Harness.Until(() => Shown.Contains("image 8x8"));
+		Harness.Until(() => Shown.Contains("a at (0, 0) size 4x4 image 8x8"));
 		try {
 			server.Send(PacketType.init, 8f, (byte)0);
 			Assert.Equal((8f, false), (SpriteData.scale, SpriteData.antialiasing));
@@ -232,7 +232,7 @@ public class JobTests {
 		foreach (var round in new[] { "1", "2" }) {
 			server.Send(PacketType.gui, "a" + round, (short)-1, Harness.Map("type", "Image", "image", "a.png"));
 			server.Send(PacketType.gui, "b" + round, (short)-1, Harness.Map("type", "Image", "image", "b.png"));
-			Harness.Until(() => Shown.Contains("b" + round + " at (0, 0) size 4x4"));
+			Harness.Until(() => Shown.Contains("a" + round + " at (0, 0) size 4x4") && Shown.Contains("b" + round + " at (0, 0) size 4x4"));
 			server.Send(PacketType.clearCache, "a");
 		}
 		Assert.Equal((2, 1), (assets.Requests("a.png"), assets.Requests("b.png")));
