@@ -69,11 +69,18 @@ public sealed class Harness : IDisposable {
 		Assert.True(done());
 	}
 
-	public static string Screen() {
-		var writer = new StringWriter();
-		Engine.Print(writer);
-		return writer.ToString();
+	/// <summary>
+	/// The screen, as the start's show command prints it.
+	/// </summary>
+	public static string Shown {
+		get {
+			var writer = new StringWriter();
+			Engine.Print(writer);
+			return writer.ToString();
+		}
 	}
+
+	public static T Get<T>(string id) => Game.Find(id).GetComponent<T>();
 
 	public static OutPacket Packet(byte type, params object[] fields) {
 		var packet = new OutPacket(type);

@@ -6,14 +6,12 @@ using System.Net.Sockets;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Harness;
 
 /// <summary>
 /// One test a job of ../shared/JOBS.md, in its order.
 /// </summary>
 public class JobTests {
-
-	static string Shown => Harness.Screen();
-	static T Get<T>(string id) => Game.Find(id).GetComponent<T>();
 
 	[Fact]
 	public void Start_ShowsLoadingAndSendsInit() {
@@ -30,10 +28,10 @@ public class JobTests {
 	public void Disconnect_ShowsDisconnectQuitsAndFallsBack() {
 		using var server = new Harness();
 		server.Close();
-		Harness.Frames(50);
+		Frames(50);
 		Assert.Contains("image 16x16", Shown);
 		Assert.False(Application.quitRequested);
-		Harness.Frames(15);
+		Frames(15);
 		Assert.True(Application.quitRequested);
 		Assert.Equal(("srv.example", 20202), (Props.Get("host"), Props.Get("port")));
 	}
@@ -42,13 +40,13 @@ public class JobTests {
 	public void Replay_PlaysPacketsFolderWithoutPrefsAndQuits() {
 		Directory.CreateDirectory("packets");
 		try {
-			Harness.Record("packets/1", (0, Harness.Packet(PacketType.gui, "t", (short)-1, Harness.Map("type", "Text", "text", "one"))),
-				(1000, Harness.Packet(PacketType.pref, "replayed", (byte)0, 1)));
+			Record("packets/1", (0, Packet(PacketType.gui, "t", (short)-1, Map("type", "Text", "text", "one"))),
+				(1000, Packet(PacketType.pref, "replayed", (byte)0, 1)));
 			using var server = new Harness(accept: false);
-			Harness.Frames(2);
+			Frames(2);
 			Assert.Contains("text \"one\"", Shown);
 			Assert.Null(Props.Get("replayed"));
-			Harness.Until(() => Application.quitRequested);
+			Until(() => Application.quitRequested);
 		} finally {
 			Directory.Delete("packets", true);
 		}
@@ -58,14 +56,14 @@ public class JobTests {
 	public void InitFromServer_SetsScaleAndClearsCache() {
 		using var assets = new Assets();
 		using var server = new Harness();
-		assets.files["a.png"] = Harness.Png("Loading");
-		server.Send(PacketType.gui, "a", (short)-1, Harness.Map("type", "Image", "image", "a.png"));
-		Harness.Until(() => Shown.Contains("a at (0, 0) size 4x4 image 8x8"));
+		assets.files["a.png"] = Png("Loading");
+		server.Send(PacketType.gui, "a", (short)-1, Map("type", "Image", "image", "a.png"));
+		Until(() => Shown.Contains("a at (0, 0) size 4x4 image 8x8"));
 		try {
 			server.Send(PacketType.init, 8f, (byte)0);
 			Assert.Equal((8f, false), (SpriteData.scale, SpriteData.antialiasing));
-			server.Send(PacketType.gui, "b", (short)-1, Harness.Map("type", "Image", "image", "a.png"));
-			Harness.Until(() => assets.Requests("a.png") == 2);
+			server.Send(PacketType.gui, "b", (short)-1, Map("type", "Image", "image", "a.png"));
+			Until(() => assets.Requests("a.png") == 2);
 		} finally {
 			(SpriteData.scale, SpriteData.antialiasing) = (100, true);
 		}
@@ -74,15 +72,15 @@ public class JobTests {
 	[Fact]
 	public void GUI_BuildsChangesReplacesAndDeletesNodes() {
 		using var server = new Harness();
-		server.Send(PacketType.gui, "p", (short)-1, Harness.Map("type", "Panel", "a", Harness.Map("type", "Text", "text", "A"), "b", Harness.Map("type", "Text", "text", "B")));
-		server.Send(PacketType.gui, "p.c", (short)0, Harness.Map("type", "Text", "text", "C", "color", "#ff000080", "talign", "lt", "x", 5f, "y", 6f));
+		server.Send(PacketType.gui, "p", (short)-1, Map("type", "Panel", "a", Map("type", "Text", "text", "A"), "b", Map("type", "Text", "text", "B")));
+		server.Send(PacketType.gui, "p.c", (short)0, Map("type", "Text", "text", "C", "color", "#ff000080", "talign", "lt", "x", 5f, "y", 6f));
 		server.Send(PacketType.gui, "p.a.text", (short)-1, (byte)2, "A2");
 		server.Send(PacketType.gui, "p.b");
 		server.Send(PacketType.gui, "p.spacing", (short)-1, (byte)1, 3f);
 		Assert.Contains("  p at (0, 0) size 0x0\n    c at (5, 6) size 0x0 text \"C\" alpha 0.5\n    a at (0, 0) size 0x0 text \"A2\"\n  Loading", Shown);
 		Assert.Equal(TextAnchor.UpperLeft, Get<Text>("p.c").alignment);
 		Assert.Equal(3, Get<GridLayoutGroup>("p").spacing.y);
-		server.Send(PacketType.gui, "p.a", (short)-1, Harness.Map("type", "Button", "text", "OK"));
+		server.Send(PacketType.gui, "p.a", (short)-1, Map("type", "Button", "text", "OK"));
 		Assert.Contains("    a at (0, 0) size 0x0\n      Text at (0, 0) size 0x0 text \"OK\"", Shown);
 	}
 
@@ -90,37 +88,37 @@ public class JobTests {
 	public void Widgets_TakeTheirKeys() {
 		using var assets = new Assets();
 		using var server = new Harness();
-		assets.files["i.png"] = Harness.Png("Disconnect");
-		server.Send(PacketType.gui, "w", (short)-1, Harness.Map("type", "Panel",
-			"in", Harness.Map("type", "Input", "placeholder", "Name", "hide", 1, "focus", 1),
-			"dd", Harness.Map("type", "Dropdown", "list", Harness.Map("a", "Apple", "b", "Banana"), "sel", "b"),
-			"n", Harness.Map("type", "Number", "min", 2, "max", 5),
-			"pb", Harness.Map("type", "ProgressBar", "value", 40),
-			"m", Harness.Map("type", "Menu", "back", 1),
-			"img", Harness.Map("type", "Image", "image", "i.png"),
-			"st", Harness.Map("type", "Stack", "t", Harness.Map("type", "Text", "width", 50f)),
-			"sc", Harness.Map("type", "Scroll", "height", 300)));
+		assets.files["i.png"] = Png("Disconnect");
+		server.Send(PacketType.gui, "w", (short)-1, Map("type", "Panel",
+			"in", Map("type", "Input", "placeholder", "Name", "hide", 1, "focus", 1),
+			"dd", Map("type", "Dropdown", "list", Map("a", "Apple", "b", "Banana"), "sel", "b"),
+			"n", Map("type", "Number", "min", 2, "max", 5),
+			"pb", Map("type", "ProgressBar", "value", 40),
+			"m", Map("type", "Menu", "back", 1),
+			"img", Map("type", "Image", "image", "i.png"),
+			"st", Map("type", "Stack", "t", Map("type", "Text", "width", 50f)),
+			"sc", Map("type", "Scroll", "height", 300)));
 		Assert.Equal(("Name", InputField.ContentType.Password, true), (Get<InputField>("w.in").placeholder.GetComponent<Text>().text, Get<InputField>("w.in").contentType, Get<InputField>("w.in").isFocused));
 		Assert.Contains("dd at (0, 0) size 0x0 options [Apple, Banana] value 1", Shown);
 		Game.Apply("press w.n.+");
-		Harness.Frames(31);
+		Frames(31);
 		Assert.Equal("5", Get<InputField>("w.n").text);
 		Game.Apply("click w.n.-");
 		Assert.Equal("4", Get<InputField>("w.n").text);
 		Assert.Contains("Bar at (0, 0) size 0x0 image none fill 0.4", Shown);
 		Assert.True(Game.Find("w.m.back").activeSelf);
-		Harness.Until(() => Shown.Contains("img at (0, 0) size 8x8 image 16x16"));
+		Until(() => Shown.Contains("img at (0, 0) size 8x8 image 16x16"));
 		Assert.Contains("st at (0, 0) size 50x0", Shown);
 		Assert.Equal(300, Get<GUIFitter>("w.sc").maxHeight);
-		server.Send(PacketType.gui, "w.sc.t", (short)-1, Harness.Map("type", "Text"));
+		server.Send(PacketType.gui, "w.sc.t", (short)-1, Map("type", "Text"));
 		Assert.Equal(0, Get<ScrollRect>("w.sc").normalizedPosition.y);
 	}
 
 	[Fact]
 	public void UserActions_GoBackBatched() {
 		using var server = new Harness();
-		server.Send(PacketType.gui, "w", (short)-1, Harness.Map("type", "Panel", "ok", Harness.Map("type", "Button"), "in", Harness.Map("type", "Input"),
-			"dd", Harness.Map("type", "Dropdown", "list", Harness.Map("a", "Apple", "b", "Banana")), "m", Harness.Map("type", "Menu", "back", 1)));
+		server.Send(PacketType.gui, "w", (short)-1, Map("type", "Panel", "ok", Map("type", "Button"), "in", Map("type", "Input"),
+			"dd", Map("type", "Dropdown", "list", Map("a", "Apple", "b", "Banana")), "m", Map("type", "Menu", "back", 1)));
 		Game.Apply("click w.ok");
 		Game.Apply("type w.in hi");
 		Game.Apply("choose w.dd 1");
@@ -128,7 +126,7 @@ public class JobTests {
 		Game.Apply("click w.m.close");
 		Assert.Equal(new[] { "w.ok.ok=", "w.in.text=hi", "w.dd.sel=b", "w.m.back=", "w.m.close=" }, server.ReceiveGUI());
 		Game.Apply("press w.ok");
-		Harness.Frames(31);
+		Frames(31);
 		Game.Apply("release w.ok");
 		Assert.Equal(new[] { "w.ok.long=" }, server.ReceiveGUI());
 	}
@@ -157,9 +155,9 @@ public class JobTests {
 		File.WriteAllBytes("mic.wav", wav.ToArray());
 		Environment.SetEnvironmentVariable("MICROPHONE", "mic.wav");
 		using var server = new Harness();
-		server.Send(PacketType.gui, "Mic", (short)-1, Harness.Map("type", "Button"));
+		server.Send(PacketType.gui, "Mic", (short)-1, Map("type", "Button"));
 		Game.Apply("press Mic");
-		Harness.Frames(15, 0.1f);
+		Frames(15, 0.1f);
 		Game.Apply("release Mic");
 		var packet = server.Receive();
 		Assert.Equal(PacketType.mic, packet.GetType());
@@ -192,17 +190,17 @@ public class JobTests {
 	[Fact]
 	public void Msg_ShowsNotification() {
 		using var server = new Harness();
-		Assert.Equal("Notification: Hi: There (5)\n", Harness.Capture(() => server.Send(PacketType.notification, "Hi", "There", 5)));
+		Assert.Equal("Notification: Hi: There (5)\n", Capture(() => server.Send(PacketType.notification, "Hi", "There", 5)));
 	}
 
 	[Fact]
 	public void Object_AppearsChangesAndGoesAndVolumeTurnsIt() {
 		using var assets = new Assets();
 		using var server = new Harness();
-		assets.files["hero.spr"] = Harness.Sheet(2, 0, 1);
+		assets.files["hero.spr"] = Sheet(2, 0, 1);
 		assets.files["step.ogg"] = new byte[] { 1, 2 };
-		server.Send(PacketType.setObject, 1, Harness.Map("x", 1.5f, "y", 2f, "sprite", "hero.spr", "anim", "walk", "order", 3, "alpha", 0.5f, "sound", "step.ogg", "life", 50));
-		Harness.Until(() => Shown.Contains("Object 1 at (1.5, 2, 0) sprite 1x1 order 3 alpha 0.5 clip step.ogg volume 1\n  LifeBar at (0, 0) size 0x0\n    bar at (0, 0) size 32x6"));
+		server.Send(PacketType.setObject, 1, Map("x", 1.5f, "y", 2f, "sprite", "hero.spr", "anim", "walk", "order", 3, "alpha", 0.5f, "sound", "step.ogg", "life", 50));
+		Until(() => Shown.Contains("Object 1 at (1.5, 2, 0) sprite 1x1 order 3 alpha 0.5 clip step.ogg volume 1\n  LifeBar at (0, 0) size 0x0\n    bar at (0, 0) size 32x6"));
 		server.Send(PacketType.objectVolume, (byte)50);
 		Assert.Contains("clip step.ogg volume 0.5", Shown);
 		server.Send(PacketType.setObject, 1);
@@ -220,19 +218,19 @@ public class JobTests {
 	[Fact]
 	public void Url_OpensHttpOnly() {
 		using var server = new Harness();
-		Assert.Equal("Open URL https://example.org/a\n", Harness.Capture(() => server.Send(PacketType.url, "https://example.org/a")));
-		Assert.Equal("", Harness.Capture(() => server.Send(PacketType.url, "file:///etc/passwd")));
+		Assert.Equal("Open URL https://example.org/a\n", Capture(() => server.Send(PacketType.url, "https://example.org/a")));
+		Assert.Equal("", Capture(() => server.Send(PacketType.url, "file:///etc/passwd")));
 	}
 
 	[Fact]
 	public void Reset_DropsCachedAssetsByPrefix() {
 		using var assets = new Assets();
 		using var server = new Harness();
-		assets.files["a.png"] = assets.files["b.png"] = Harness.Png("Loading");
+		assets.files["a.png"] = assets.files["b.png"] = Png("Loading");
 		foreach (var round in new[] { "1", "2" }) {
-			server.Send(PacketType.gui, "a" + round, (short)-1, Harness.Map("type", "Image", "image", "a.png"));
-			server.Send(PacketType.gui, "b" + round, (short)-1, Harness.Map("type", "Image", "image", "b.png"));
-			Harness.Until(() => Shown.Contains("a" + round + " at (0, 0) size 4x4") && Shown.Contains("b" + round + " at (0, 0) size 4x4"));
+			server.Send(PacketType.gui, "a" + round, (short)-1, Map("type", "Image", "image", "a.png"));
+			server.Send(PacketType.gui, "b" + round, (short)-1, Map("type", "Image", "image", "b.png"));
+			Until(() => Shown.Contains("a" + round + " at (0, 0) size 4x4") && Shown.Contains("b" + round + " at (0, 0) size 4x4"));
 			server.Send(PacketType.clearCache, "a");
 		}
 		Assert.Equal((2, 1), (assets.Requests("a.png"), assets.Requests("b.png")));
@@ -243,12 +241,12 @@ public class JobTests {
 		using var server = new Harness();
 		var second = new TcpListener(IPAddress.Loopback, server.port + 1000);
 		second.Start();
-		server.Send(PacketType.setObject, 1, Harness.Map("x", 1f));
+		server.Send(PacketType.setObject, 1, Map("x", 1f));
 		server.Send(PacketType.reconnect, "127.0.0.1", (short)(server.port + 1000));
 		Assert.Empty(WorldObject.objects);
 		Assert.True(second.Server.Poll(5000000, SelectMode.SelectRead));
 		using var socket = second.AcceptSocket();
-		Harness.Frames(3);
+		Frames(3);
 		var header = new byte[2];
 		socket.Receive(header);
 		Assert.Equal(new byte[] { 42, PacketType.init }, header);
@@ -260,11 +258,11 @@ public class JobTests {
 	public void Assets_LoadOnceAndShowUnknownForMissing() {
 		using var assets = new Assets();
 		using var server = new Harness();
-		assets.files["a.png"] = Harness.Png("Disconnect");
-		server.Send(PacketType.gui, "a", (short)-1, Harness.Map("type", "Image", "image", "a.png"));
-		server.Send(PacketType.gui, "b", (short)-1, Harness.Map("type", "Image", "image", "a.png"));
-		server.Send(PacketType.gui, "c", (short)-1, Harness.Map("type", "Image", "image", "none.png"));
-		Harness.Until(() => Shown.Contains("b at (0, 0) size 8x8 image 16x16") && Shown.Contains("c at (0, 0) size 2x2 image 4x4"));
+		assets.files["a.png"] = Png("Disconnect");
+		server.Send(PacketType.gui, "a", (short)-1, Map("type", "Image", "image", "a.png"));
+		server.Send(PacketType.gui, "b", (short)-1, Map("type", "Image", "image", "a.png"));
+		server.Send(PacketType.gui, "c", (short)-1, Map("type", "Image", "image", "none.png"));
+		Until(() => Shown.Contains("b at (0, 0) size 8x8 image 16x16") && Shown.Contains("c at (0, 0) size 2x2 image 4x4"));
 		Assert.Equal(1, assets.Requests("a.png"));
 	}
 
@@ -273,11 +271,11 @@ public class JobTests {
 		using var assets = new Assets();
 		using var server = new Harness();
 		Assert.NotNull(Main.instance.loadingScreen.fg.GetComponent<Image>().sprite);
-		assets.files["hero.spr"] = Harness.Sheet(2, 0, 129);
-		server.Send(PacketType.setObject, 1, Harness.Map("sprite", "hero.spr", "anim", "walk"));
+		assets.files["hero.spr"] = Sheet(2, 0, 129);
+		server.Send(PacketType.setObject, 1, Map("sprite", "hero.spr", "anim", "walk"));
 		var renderer = WorldObject.objects[1].GetComponent<SpriteRenderer>();
-		Harness.Until(() => renderer.sprite != null);
-		Harness.Until(() => renderer.sprite.rect.x == 1 && renderer.flipX);
-		Harness.Until(() => renderer.sprite.rect.x == 0 && !renderer.flipX);
+		Until(() => renderer.sprite != null);
+		Until(() => renderer.sprite.rect.x == 1 && renderer.flipX);
+		Until(() => renderer.sprite.rect.x == 0 && !renderer.flipX);
 	}
 }

@@ -3,20 +3,18 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Harness;
 
 /// <summary>
 /// The rules, branches and error paths that the jobs rest on.
 /// </summary>
 public class RuleTests {
 
-	static string Shown => Harness.Screen();
-	static T Get<T>(string id) => Game.Find(id).GetComponent<T>();
-
 	[Fact]
 	public void Packets_LongStringsAndEachValueType() {
 		var packet = new OutPacket(PacketType.gui);
 		packet.writeString(new string('x', 200));
-		foreach (var value in new object[] { 5, 1.5f, "s", Harness.Map("k", 1) }) packet.writeValue(value);
+		foreach (var value in new object[] { 5, 1.5f, "s", Map("k", 1) }) packet.writeValue(value);
 		var writer = packet.GetWriter();
 		writer.Write(new byte[] { 20, 2, 1, 0, 0, 0, 2, 0, 0, 0, 21, 1 });
 		writer.Write(0.5f);
@@ -36,7 +34,7 @@ public class RuleTests {
 	public void TCP_JoinsSplitsAndDropsOnWrongMarker() {
 		using var server = new Harness();
 		byte[] Text(string id) {
-			var packet = Harness.Packet(PacketType.gui, id, (short)-1, Harness.Map("type", "Text", "text", id));
+			var packet = Packet(PacketType.gui, id, (short)-1, Map("type", "Text", "text", id));
 			return packet.GetBuffer().Take(packet.GetLength()).ToArray();
 		}
 		server.SendRaw(Text("a").Concat(Text("b")).ToArray());
@@ -55,18 +53,18 @@ public class RuleTests {
 		Directory.CreateDirectory("packets");
 		try {
 			foreach (var file in new[] { "1", "2" })
-				Harness.Record("packets/" + file, (0, Harness.Packet(PacketType.gui, "label", (short)-1, Harness.Map("type", "Text", "text", file + "a"))),
-					(1000, Harness.Packet(PacketType.reconnect, "127.0.0.1", (short)1)));
+				Record("packets/" + file, (0, Packet(PacketType.gui, "label", (short)-1, Map("type", "Text", "text", file + "a"))),
+					(1000, Packet(PacketType.reconnect, "127.0.0.1", (short)1)));
 			using var server = new Harness(accept: false);
-			Harness.Frames(2);
+			Frames(2);
 			var first = Get<Text>("label").text[0];
-			Harness.Frames(15);
+			Frames(15);
 			Assert.Equal(first + "a", Get<Text>("label").text);
 			Game.Apply("key t");
-			Harness.Frames(1);
+			Frames(1);
 			Assert.Equal(10, Time.timeScale);
-			Harness.Until(() => Shown.Contains($"text \"{(first == '1' ? '2' : '1')}a\""));
-			Harness.Until(() => Application.quitRequested);
+			Until(() => Shown.Contains($"text \"{(first == '1' ? '2' : '1')}a\""));
+			Until(() => Application.quitRequested);
 		} finally {
 			Directory.Delete("packets", true);
 		}
@@ -88,7 +86,7 @@ public class RuleTests {
 	[Fact]
 	public void GUINode_SizesAlignmentsAndPrefix() {
 		using var server = new Harness();
-		server.Send(PacketType.gui, "p", (short)-1, Harness.Map("type", "Panel", "width", 300f, "height", 200f, "c", Harness.Map("type", "Text", "width", -20f, "height", 0f, "align", "rt")));
+		server.Send(PacketType.gui, "p", (short)-1, Map("type", "Panel", "width", 300f, "height", 200f, "c", Map("type", "Text", "width", -20f, "height", 0f, "align", "rt")));
 		Assert.Contains("c at (0, 0) size 280x200", Shown);
 		Assert.Equal((1, 1, 1, 1), (Get<RectTransform>("p.c").pivot.x, Get<RectTransform>("p.c").pivot.y, Get<RectTransform>("p.c").anchorMin.x, Get<RectTransform>("p.c").anchorMax.y));
 		server.Send(PacketType.gui, "p.c.align", (short)-1, (byte)2, "l");
@@ -100,8 +98,8 @@ public class RuleTests {
 		Resources.Register("Test/Text", () => Object.Instantiate(Resources.Load<GameObject>("Button")));
 		Props.Set("gui", "Test/");
 		try {
-			server.Send(PacketType.gui, "q", (short)-1, Harness.Map("type", "Text", "text", "T"));
-			server.Send(PacketType.gui, "r", (short)-1, Harness.Map("type", "Image"));
+			server.Send(PacketType.gui, "q", (short)-1, Map("type", "Text", "text", "T"));
+			server.Send(PacketType.gui, "r", (short)-1, Map("type", "Image"));
 		} finally {
 			Props.Set("gui", "Flat/");
 		}
@@ -111,8 +109,8 @@ public class RuleTests {
 	[Fact]
 	public void NumberAndDropdown_ClampAndSelectByKey() {
 		using var server = new Harness();
-		server.Send(PacketType.gui, "w", (short)-1, Harness.Map("type", "Panel", "n", Harness.Map("type", "Number", "min", 2, "max", 5),
-			"dd", Harness.Map("type", "Dropdown", "list", Harness.Map("a", "Apple", "b", "Banana"))));
+		server.Send(PacketType.gui, "w", (short)-1, Map("type", "Panel", "n", Map("type", "Number", "min", 2, "max", 5),
+			"dd", Map("type", "Dropdown", "list", Map("a", "Apple", "b", "Banana"))));
 		server.Send(PacketType.gui, "w.dd.sel", (short)-1, (byte)2, "b");
 		Assert.Equal(1, Get<Dropdown>("w.dd").value);
 		server.Send(PacketType.gui, "w.dd.sel", (short)-1, (byte)99);
@@ -128,26 +126,26 @@ public class RuleTests {
 	[Fact]
 	public void SpriteDataAndLoader_ReadSheetsRetryAndFallBack() {
 		foreach (var (count, unit) in new[] { (2, 100f), (66, 16f), (194, 128f) })
-			Assert.Equal(unit, new SpriteData(Harness.Sheet(count, 0)).GetSprite(0).pixelsPerUnit);
-		var data = new SpriteData(Harness.Sheet(2, 1, 128));
+			Assert.Equal(unit, new SpriteData(Sheet(count, 0)).GetSprite(0).pixelsPerUnit);
+		var data = new SpriteData(Sheet(2, 1, 128));
 		Assert.Equal((1f, 3f, false), (data.GetSprite(data.GetAnimation("walk"), 0, out var flip).rect.x, data.GetSprite(1).rect.y, flip));
 		Assert.Equal(0, data.GetSprite(data.GetAnimation("walk"), 0.1f, out flip).rect.x);
 		Assert.True(flip);
 		using var assets = new Assets();
 		using var server = new Harness();
-		server.Send(PacketType.setObject, 1, Harness.Map("sprite", "none.spr"));
-		Harness.Until(() => Shown.Contains("sprite 4x4"));
+		server.Send(PacketType.setObject, 1, Map("sprite", "none.spr"));
+		Until(() => Shown.Contains("sprite 4x4"));
 		assets.status = 500;
-		server.Send(PacketType.gui, "e", (short)-1, Harness.Map("type", "Image", "image", "e.png"));
-		Harness.Until(() => assets.Requests("e.png") == 3);
-		Harness.Frames(30);
+		server.Send(PacketType.gui, "e", (short)-1, Map("type", "Image", "image", "e.png"));
+		Until(() => assets.Requests("e.png") == 3);
+		Frames(30);
 		Assert.Equal(3, assets.Requests("e.png"));
 	}
 
 	[Fact]
 	public void Main_BatchesEveryQuarterSecondHoldsLettersWhileTypingAndFallsBackOnlyWithoutObjects() {
 		using (var server = new Harness()) {
-			server.Send(PacketType.gui, "w", (short)-1, Harness.Map("type", "Panel", "ok", Harness.Map("type", "Button"), "in", Harness.Map("type", "Input")));
+			server.Send(PacketType.gui, "w", (short)-1, Map("type", "Panel", "ok", Map("type", "Button"), "in", Map("type", "Input")));
 			server.Send(PacketType.key, "A", (byte)1);
 			Game.Apply("key a");
 			Assert.Equal(PacketType.key, server.Receive().GetType());
@@ -164,9 +162,9 @@ public class RuleTests {
 			Assert.Equal(new[] { "w.ok.ok=" }, server.ReceiveGUI());
 			Game.Apply("key a");
 			Assert.Equal("A", server.Receive().readString());
-			server.Send(PacketType.setObject, 1, Harness.Map("x", 1f));
+			server.Send(PacketType.setObject, 1, Map("x", 1f));
 			server.Close();
-			Harness.Frames(3);
+			Frames(3);
 			Assert.Equal("127.0.0.1", Props.Get("host"));
 		}
 		using (var server = new Harness(accept: false, listen: false)) {
