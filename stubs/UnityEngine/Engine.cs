@@ -66,11 +66,11 @@ namespace UnityEngine {
 		public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
 		public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
 
-		public T[] GetComponentsInChildren<T>(bool includeInactive = false) {
+		public T[] GetComponentsInChildren<T>() {
 			var list = new List<T>(GetComponents<T>());
 			foreach (var child in transform.children)
-				if (includeInactive || child.gameObject.active)
-					list.AddRange(child.gameObject.GetComponentsInChildren<T>(includeInactive));
+				if (child.gameObject.active)
+					list.AddRange(child.gameObject.GetComponentsInChildren<T>());
 			return list.ToArray();
 		}
 	}
@@ -81,7 +81,7 @@ namespace UnityEngine {
 		public override string name { get => gameObject.name; set => gameObject.name = value; }
 		public T GetComponent<T>() => gameObject.GetComponent<T>();
 		public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
-		public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+		public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
 		// What the scene print shows of this component, or null.
 		internal virtual string Describe() => null;
 	}
@@ -106,7 +106,7 @@ namespace UnityEngine {
 		internal readonly List<Transform> children = new List<Transform>();
 		public Vector3 position;
 
-		public Transform parent { get => parentTransform; set => SetParent(value); }
+		public Transform parent => parentTransform;
 		public int childCount => children.Count;
 		public Transform GetChild(int index) => children[index];
 		public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
@@ -175,7 +175,6 @@ namespace UnityEngine {
 				WaitForSeconds w => Time.time >= w.until,
 				AsyncOperation op => op.isDone,
 				CustomYieldInstruction c => !c.keepWaiting,
-				Coroutine c => c.done,
 				_ => true
 			};
 			if (!ready) return;

@@ -55,7 +55,7 @@ namespace UnityEngine.UI {
 
 	public class Image : Graphic {
 		public enum Type { Simple, Sliced, Tiled, Filled }
-		public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+		public enum FillMethod { Horizontal, Vertical }
 		public enum OriginHorizontal { Left, Right }
 
 		public Sprite sprite;
@@ -73,7 +73,12 @@ namespace UnityEngine.UI {
 		public static Selectable selected;
 
 		public Selectable() { all.Add(this); }
-		public static Selectable[] allSelectablesArray => all.Where(s => s != null && s.enabled && s.gameObject.activeInHierarchy).ToArray();
+		public static Selectable[] allSelectablesArray {
+			get {
+				all.RemoveAll(s => s == null);
+				return all.Where(s => s.enabled && s.gameObject.activeInHierarchy).ToArray();
+			}
+		}
 		public void Select() => selected = this;
 	}
 
@@ -83,7 +88,7 @@ namespace UnityEngine.UI {
 	}
 
 	public class InputField : Selectable {
-		public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+		public enum ContentType { Standard, Password }
 
 		string value = "";
 		public Graphic placeholder;
