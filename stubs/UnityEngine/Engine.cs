@@ -354,7 +354,12 @@ namespace UnityEngine {
 			foreach (var c in coroutines.ToList()) {
 				if (c.owner.destroyed) coroutines.Remove(c);
 				else {
-					c.Step();
+					try {
+						c.Step();
+					} catch (Exception e) {
+						Debug.LogException(e);
+						coroutines.Remove(c);
+					}
 					if (c.done) coroutines.Remove(c);
 				}
 			}
