@@ -96,7 +96,13 @@ namespace UnityEngine {
 		public Coroutine StartCoroutine(IEnumerator routine) {
 			var coroutine = new Coroutine(this, routine);
 			Engine.coroutines.Add(coroutine);
-			coroutine.Step();
+			try {
+				coroutine.Step();
+			} catch (Exception e) {
+				// As in Unity, the exception is logged and the coroutine ends.
+				Debug.LogException(e);
+				Engine.coroutines.Remove(coroutine);
+			}
 			return coroutine;
 		}
 	}
