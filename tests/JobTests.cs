@@ -199,10 +199,11 @@ public class JobTests {
 		using var server = new Harness();
 		assets.files["hero.spr"] = Sheet(2, 0, 1);
 		assets.files["step.ogg"] = new byte[] { 1, 2 };
-		server.Send(PacketType.setObject, 1, Map("x", 1.5f, "y", 2f, "sprite", "hero.spr", "anim", "walk", "order", 3, "alpha", 0.5f, "sound", "step.ogg", "life", 50));
-		Until(() => Shown.Contains("Object 1 at (1.5, 2, 0) sprite 1x1 order 3 alpha 0.5 clip step.ogg volume 1\n  LifeBar at (0, 0) size 0x0\n    bar at (0, 0) size 32x6"));
 		server.Send(PacketType.objectVolume, (byte)50);
-		Assert.Contains("clip step.ogg volume 0.5", Shown);
+		server.Send(PacketType.setObject, 1, Map("x", 1.5f, "y", 2f, "sprite", "hero.spr", "anim", "walk", "order", 3, "alpha", 0.5f, "sound", "step.ogg", "life", 50));
+		Until(() => Shown.Contains("Object 1 at (1.5, 2, 0) sprite 1x1 order 3 alpha 0.5 clip step.ogg volume 0.5\n  LifeBar at (0, 0) size 0x0\n    bar at (0, 0) size 32x6"));
+		server.Send(PacketType.objectVolume, (byte)100);
+		Assert.Contains("clip step.ogg volume 1", Shown);
 		server.Send(PacketType.setObject, 1);
 		Assert.DoesNotContain("Object 1", Shown);
 		Assert.Empty(WorldObject.objects);
