@@ -79,6 +79,7 @@ public class ButtonNode : TextNode, IPointerDownHandler, IPointerUpHandler, IPoi
 				writer.Write((sbyte)(data[i] * 127));
 			}
 			Main.instance.GetConnection().Send(packet);
+			Destroy(clip.clip);
 			Destroy(clip);
 		}
 		isPressed = false;

@@ -11,7 +11,8 @@ using Time = UnityEngine.Time;
 /// </summary>
 public class FileConnection : UnityEngine.MonoBehaviour, BaseConnection {
 
-	private byte[] packetData = new byte[32768];
+	// Holds the largest packet that the 16-bit body length allows.
+	private byte[] packetData = new byte[65535 + 4];
 
 	private Action<IPEndPoint, InPacket> action;
 	private BinaryReader reader = null;
@@ -66,7 +67,10 @@ public class FileConnection : UnityEngine.MonoBehaviour, BaseConnection {
 				// Packets with type byte 14 are read but never delivered.
 				if (packetData[1] != 14) action(sender, new InPacket(packetData, 0, packetLength));
 				nextTime = reader.ReadInt32();
-			} catch (Exception) {
+			} catch (Exception e) {
+				// The end of the file ends its playback; any other error is reported first.
+				if (!(e is EndOfStreamException)) Debug.LogException(e);
+				reader.Close();
 				index++;
 				WorldObject.objects.Clear();
 				SceneManager.LoadScene(SceneManager.GetActiveScene().name);

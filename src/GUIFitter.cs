@@ -12,8 +12,8 @@ public class GUIFitter :MonoBehaviour, IGUISetter {
 
 	public bool Set(string[] keys, int offset, int index, object value) {
 		if (keys[offset].Equals("height")) {
-			// Value must be a boxed int.
-			maxHeight = (int)value;
+			// Value must be a boxed float, as for GUINode's height.
+			maxHeight = (float)value;
 			return true;
 		} else {
 			return false;

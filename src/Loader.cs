@@ -32,11 +32,13 @@ public class Loader {
                 Debug.Log("Loader loaded " + name + " " + www.responseCode);
                 if (www.responseCode == 200) {
                     cache[name] = DownloadHandlerTexture.GetContent(www);
+                    www.Dispose();
                     break;
                 }
                 else if (www.responseCode == 404) {
                     cache[name] = Resources.Load<Texture2D>("Unknown");
                     Debug.LogError("Not found image " + name);
+                    www.Dispose();
                     break;
                 }
             }
@@ -46,11 +48,13 @@ public class Loader {
                 Debug.Log("Loader loaded " + name + " " + www.responseCode);
                 if (www.responseCode == 200) {
                     cache[name] = new SpriteData(www.downloadHandler.data);
+                    www.Dispose();
                     break;
                 }
                 else if (www.responseCode == 404) {
                     cache[name] = new SpriteData(Resources.Load<TextAsset>("Unknown").bytes);
                     Debug.LogError("Not found sprite " + name);
+                    www.Dispose();
                     break;
                 }
             }
@@ -65,13 +69,17 @@ public class Loader {
                 break;
             }
 
+            www.Dispose();
             yield return new WaitForSeconds(0.5f);
         }
+        // A failed load is dropped, so a later load of the name tries again.
+        if (cache.TryGetValue(name, out value) && value == null)
+            cache.Remove(name);
     }
 
     public static object Get(string name) {
         Main.instance.loadingScreen.Hide();
-        var value = cache[name];
+        cache.TryGetValue(name, out var value);
         if (value == null)
             Debug.LogError("Loader.Get null " + name);
         return value;

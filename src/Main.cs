@@ -103,6 +103,7 @@ public class Main : MonoBehaviour {
 
         if (!audioSource.isPlaying && micQueue.Count != 0) {
             var floats = micQueue.Dequeue();
+            Destroy(audioSource.clip);
             audioSource.clip = AudioClip.Create("Mic", floats.Length, 1, 8000, false);
             audioSource.clip.SetData(floats, 0);
             audioSource.Play();

@@ -23,7 +23,7 @@ public class SpriteData {
             sprites[i] = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f), scale);
         }
         var info = new FileInfo(Application.dataPath + "/../data.txt");
-        StreamReader reader = info.OpenText();
+        using StreamReader reader = info.OpenText();
         string text;
         while ((text = reader.ReadLine()) != null) {
             string[] split = text.Split(' ');

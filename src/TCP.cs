@@ -61,7 +61,8 @@ public class TCP
 		int head;
 		int tail;
 		Queue<Resend> resend = new Queue<Resend>();
-		byte[] packetData = new byte[65536/2];
+		// Holds the largest packet that the 16-bit body length allows.
+		byte[] packetData = new byte[65535 + 4];
 		
 		public void Update()
 		{
@@ -79,8 +80,8 @@ public class TCP
 					var stream = tcpClient.GetStream();
 					if (stream.DataAvailable)
 					{
-						// The read is capped at the free space after tail, so a packet longer than
-						// the buffer can never complete.
+						// The read is capped at the free space after tail. The buffer holds a whole
+						// packet, so after the move below one always completes.
 						tail += stream.Read(packetData, tail, Math.Min(tcpClient.Client.Available, packetData.Length-tail));
 						while (tail >= head + 4)
 						{

@@ -26,6 +26,7 @@ public class TextSetter : MonoBehaviour, IGUISetter {
 			// The boxed value must be exactly one of the codes. Anything else, including upper
 			// case, gives MiddleCenter.
 			text.alignment = value.Equals("lt") ? TextAnchor.UpperLeft : (value.Equals("t") ? TextAnchor.UpperCenter : (value.Equals("rt") ? TextAnchor.UpperRight : (value.Equals("l") ? TextAnchor.MiddleLeft : (value.Equals("r") ? TextAnchor.MiddleRight : (value.Equals("lb") ? TextAnchor.LowerLeft : (value.Equals("b") ? TextAnchor.LowerCenter : (value.Equals("rb") ? TextAnchor.LowerRight : TextAnchor.MiddleCenter)))))));
+			return true;
 		}
 		return false;
 	}

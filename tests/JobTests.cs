@@ -97,7 +97,7 @@ public class JobTests {
 			"m", Map("type", "Menu", "back", 1),
 			"img", Map("type", "Image", "image", "i.png"),
 			"st", Map("type", "Stack", "t", Map("type", "Text", "width", 50f)),
-			"sc", Map("type", "Scroll", "height", 300)));
+			"sc", Map("type", "Scroll", "height", 300f)));
 		Assert.Equal(("Name", InputField.ContentType.Password, true), (Get<InputField>("w.in").placeholder.GetComponent<Text>().text, Get<InputField>("w.in").contentType, Get<InputField>("w.in").isFocused));
 		Assert.Contains("dd at (0, 0) size 0x0 options [Apple, Banana] value 1", Shown);
 		Game.Apply("press w.n.+");

@@ -140,6 +140,9 @@ public class RuleTests {
 		Until(() => assets.Requests("e.png") == 3);
 		Frames(30);
 		Assert.Equal(3, assets.Requests("e.png"));
+		assets.files["e.png"] = Png("Disconnect");
+		server.Send(PacketType.gui, "f", (short)-1, Map("type", "Image", "image", "e.png"));
+		Until(() => Shown.Contains("f at (0, 0) size 8x8 image 16x16"));
 	}
 
 	[Fact]

@@ -150,7 +150,7 @@ namespace UnityEngine.Networking {
 	}
 
 	// Real HTTP: responseCode is the status, or 0 when nothing answers.
-	public class UnityWebRequest {
+	public class UnityWebRequest : IDisposable {
 		static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
 		public readonly string url;
 		public long responseCode;
@@ -184,6 +184,9 @@ namespace UnityEngine.Networking {
 				responseCode = 0;
 			}
 		}
+
+		// Releases the downloaded data.
+		public void Dispose() { downloadHandler = null; }
 	}
 
 	public static class UnityWebRequestTexture {
