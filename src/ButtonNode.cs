@@ -72,7 +72,7 @@ public class ButtonNode : TextNode, IPointerDownHandler, IPointerUpHandler, IPoi
 			Debug.Log($"Recorded {position} {clip.clip.samples} {clip.clip.channels}");
 			float[] data = new float[position];
 			clip.clip.GetData(data, 0);
-			OutPacket packet = new OutPacket(4);
+			OutPacket packet = new OutPacket(PacketType.mic);
 			System.IO.BinaryWriter writer = packet.GetWriter();
 			for (int i = 0; i < data.Length; i++) {
 				// Samples in -1..1 become signed bytes. For example, 0.5 gives 63.

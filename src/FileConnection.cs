@@ -64,8 +64,8 @@ public class FileConnection : UnityEngine.MonoBehaviour, BaseConnection {
 				// 16 + 4 header bytes = 20.
 				int packetLength = ((packetData[2] | packetData[3] << 8) & 0xffff) + 4;
 				reader.Read(packetData, 4, packetLength - 4);
-				// Packets with type byte 14 are read but never delivered.
-				if (packetData[1] != 14) action(sender, new InPacket(packetData, 0, packetLength));
+				// RECONNECT packets are read but never delivered.
+				if (packetData[1] != PacketType.reconnect) action(sender, new InPacket(packetData, 0, packetLength));
 				nextTime = reader.ReadInt32();
 			} catch (Exception e) {
 				// The end of the file ends its playback; any other error is reported first.

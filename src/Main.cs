@@ -52,7 +52,7 @@ public class Main : MonoBehaviour {
                 conn = TCP.CreateConnection(host, port, OnPacket);
             }
 
-            var packet = new OutPacket(0);
+            var packet = new OutPacket(PacketType.init);
             var map = PropsImpl.Get();
             foreach (var pair in map)
                 Debug.Log("Got pref " + pair.Key + " " + pair.Value);
@@ -127,12 +127,12 @@ public class Main : MonoBehaviour {
             return;
         }
 
-        if (packet.GetType() == 0) { // INIT
+        if (packet.GetType() == PacketType.init) { // INIT
             SpriteData.scale = packet.GetReader().ReadSingle();
             SpriteData.antialiasing = packet.GetReader().ReadByte() != 0;
             Loader.Clear();
         }
-        else if (packet.GetType() == 1) { // GUI
+        else if (packet.GetType() == PacketType.gui) { // GUI
             var split = packet.readString().Split('.');
             if (packet.Available() == 0) {
                 canvas.GetComponent<GUINode>().Set(split, 0, -1, null);
@@ -144,11 +144,11 @@ public class Main : MonoBehaviour {
             Debug.Log("GUI " + string.Join('.', split) + " " + obj);
             canvas.GetComponent<GUINode>().Set(split, 0, type, obj);
         }
-        else if (packet.GetType() == 3) { // RESET
+        else if (packet.GetType() == PacketType.clearCache) { // RESET
             var str = packet.readString();
             Loader.Clear(str);
         }
-        else if (packet.GetType() == 4) {
+        else if (packet.GetType() == PacketType.mic) {
             var bytes = packet.GetReader();
             var floats = new float[packet.Available()];
             for (int i = 0; i < floats.Length; i++) {
@@ -156,7 +156,7 @@ public class Main : MonoBehaviour {
             }
             micQueue.Enqueue(floats);
         }
-        else if (packet.GetType() == 12) { // PREF
+        else if (packet.GetType() == PacketType.pref) { // PREF
             if (Directory.Exists("packets"))
                 return;
             var key = packet.readString();
@@ -165,10 +165,10 @@ public class Main : MonoBehaviour {
             Debug.Log("Update pref " + key + " " + value);
             PropsImpl.Set(key, value);
         }
-        else if (packet.GetType() == 6) { // MSG
+        else if (packet.GetType() == PacketType.notification) { // MSG
             Notification.show(packet.readString(), packet.readString(), packet.GetReader().ReadInt32());
         }
-        else if (packet.GetType() == 7) { // VOLUME
+        else if (packet.GetType() == PacketType.objectVolume) { // VOLUME
             WorldObject.volume = packet.GetReader().ReadByte();
             foreach (var worldObject in WorldObject.objects) {
                 var audioSource = worldObject.Value.GetComponentInChildren<AudioSource>();
@@ -176,7 +176,7 @@ public class Main : MonoBehaviour {
                     audioSource.volume = WorldObject.volume * 0.01f;
             }
         }
-        else if (packet.GetType() == 13) { // KEY
+        else if (packet.GetType() == PacketType.key) { // KEY
             var str = packet.readString();
             Debug.Log("Key " + str);
             foreach (KeyCode keyCode in Enum.GetValues(typeof(KeyCode))) {
@@ -188,7 +188,7 @@ public class Main : MonoBehaviour {
                 }
             }
         }
-        else if (packet.GetType() == 14) { // RECONNECT
+        else if (packet.GetType() == PacketType.reconnect) { // RECONNECT
             host = packet.readString();
             port = packet.GetReader().ReadInt16();
             Debug.Log("Reconnect " + host + " " + port);
@@ -196,13 +196,13 @@ public class Main : MonoBehaviour {
             keys.Clear();
             SceneManager.LoadScene(SceneManager.GetActiveScene().name);
         }
-        else if (packet.GetType() == 5) { // OBJECT
+        else if (packet.GetType() == PacketType.setObject) { // OBJECT
             WorldObject.Set(packet);
         }
-        else if (packet.GetType() == 28) { // CAMERA
+        else if (packet.GetType() == PacketType.setCamera) { // CAMERA
             worldCamera.Set(packet);
         }
-        else if (packet.GetType() == 34) { // URL
+        else if (packet.GetType() == PacketType.url) { // URL
             var url = packet.readString();
             if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
                 Application.OpenURL(url);
@@ -228,7 +228,7 @@ public class Main : MonoBehaviour {
     }
 
     public void Key(KeyCode key, bool isPress) {
-        var packet = new OutPacket(13);
+        var packet = new OutPacket(PacketType.key);
         packet.writeString(key.ToString());
         packet.GetWriter().Write(isPress ? (byte)1 : (byte)0);
         Debug.Log("Send key " + key + " " + isPress);
@@ -237,7 +237,7 @@ public class Main : MonoBehaviour {
 
     void SendUI() {
         foreach (var pair in uiChange) {
-            var packet = new OutPacket(1);
+            var packet = new OutPacket(PacketType.gui);
             packet.writeString(pair.Key);
             if (pair.Value != null)
                 packet.writeValue(pair.Value);
