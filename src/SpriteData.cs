@@ -17,9 +17,9 @@ public class SpriteData {
             string path = Application.dataPath + "/../" + i + ".png";
             if (!File.Exists(path))
                 break;
-            var arrays = File.ReadAllBytes(path);
+            var bytes = File.ReadAllBytes(path);
             var texture = new Texture2D(2, 2);
-            texture.LoadImage(arrays);
+            texture.LoadImage(bytes);
             sprites[i] = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f), scale);
         }
         var info = new FileInfo(Application.dataPath + "/../data.txt");
@@ -27,11 +27,11 @@ public class SpriteData {
         string text;
         while ((text = reader.ReadLine()) != null) {
             string[] split = text.Split(' ');
-            var shorts = new ushort[split.Length - 1];
+            var frames = new ushort[split.Length - 1];
             for (int i = 1; i < split.Length; i++) {
-                shorts[i - 1] = ushort.Parse(split[i]);
+                frames[i - 1] = ushort.Parse(split[i]);
             }
-            animation[split[0]] = shorts;
+            animation[split[0]] = frames;
         }
         if (animation.Count == 0)
             animation[""] = new ushort[] { 10, 0 };
@@ -48,7 +48,7 @@ public class SpriteData {
         texture.wrapMode = TextureWrapMode.Clamp;
 
         uint spriteLen = reader.ReadByte();
-        float dpf = spriteLen < 64 ? scale : spriteLen < 192 ? 16 : 128;
+        float pixelsPerUnit = spriteLen < 64 ? scale : spriteLen < 192 ? 16 : 128;
         spriteLen &= 0x3f;
         sprites = new Sprite[spriteLen];
         for (int i = 0; i < spriteLen; i++) {
@@ -58,21 +58,21 @@ public class SpriteData {
             ushort h = reader.ReadUInt16();
             short offX = reader.ReadInt16();
             short offY = reader.ReadInt16();
-            sprites[i] = Sprite.Create(texture, new Rect(x, texture.height - y - h, w, h), new Vector2(-offX / (float)w, 1 + offY / (float)h), dpf, 0, SpriteMeshType.FullRect);
+            sprites[i] = Sprite.Create(texture, new Rect(x, texture.height - y - h, w, h), new Vector2(-offX / (float)w, 1 + offY / (float)h), pixelsPerUnit, 0, SpriteMeshType.FullRect);
         }
 
-        spriteLen = reader.ReadByte();
-        for (int i = 0; i < spriteLen; i++) {
-            imageLen = reader.ReadByte();
-            var name = Encoding.UTF8.GetString(reader.ReadBytes(imageLen));
+        int animationCount = reader.ReadByte();
+        for (int i = 0; i < animationCount; i++) {
+            int nameLen = reader.ReadByte();
+            var name = Encoding.UTF8.GetString(reader.ReadBytes(nameLen));
             hasFront |= name.Contains("Front");
-            ushort s1 = reader.ReadByte();
-            var array1 = new ushort[reader.ReadByte() + 1];
-            array1[0] = s1;
-            for (int n2 = 1; n2 < array1.Length; n2++) {
-                array1[n2] = reader.ReadByte();
+            ushort duration = reader.ReadByte();
+            var frames = new ushort[reader.ReadByte() + 1];
+            frames[0] = duration;
+            for (int j = 1; j < frames.Length; j++) {
+                frames[j] = reader.ReadByte();
             }
-            animation[name] = array1;
+            animation[name] = frames;
         }
         if (animation.Count == 0)
             animation[""] = new ushort[] { 10, 0 };
@@ -80,10 +80,10 @@ public class SpriteData {
 
     public string[] GetAnimations() {
         string[] list = new string[animation.Count];
-        int m = 0;
+        int i = 0;
         foreach (var pair in animation) {
-            list[m] = pair.Key;
-            m++;
+            list[i] = pair.Key;
+            i++;
         }
         return list;
     }
@@ -97,9 +97,9 @@ public class SpriteData {
     }
 
     public Sprite GetSprite(ushort[] animation, float time, out bool flip) {
-        var s = animation[1 + (int)(time * 100 / animation[0]) % (animation.Length - 1)];
-        flip = s >= 128;
-        return sprites[s & 0x7f];
+        var frame = animation[1 + (int)(time * 100 / animation[0]) % (animation.Length - 1)];
+        flip = frame >= 128;
+        return sprites[frame & 0x7f];
     }
 
     public Sprite GetSprite(int i) {

@@ -4,10 +4,10 @@ public class SpritePlayer : MonoBehaviour
 {
     protected SpriteData data;
     protected ushort[] animation;
-    protected float k;
+    protected float time;
 
     public void Update() {
-        k += Time.deltaTime;
+        time += Time.deltaTime;
     }
 
     public virtual void SetSpriteData(SpriteData data) {
@@ -18,7 +18,7 @@ public class SpritePlayer : MonoBehaviour
     }
 
     public virtual void Play(string name) {
-        k = 0;
+        time = 0;
         animation = data.GetAnimation(name);
     }
 

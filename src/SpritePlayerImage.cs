@@ -8,7 +8,7 @@ public class SpritePlayerImage : SpritePlayer {
     public void Update() {
         base.Update();
         if (image != null && data != null) {
-            image.sprite = data.GetSprite(animation, k, out _);
+            image.sprite = data.GetSprite(animation, time, out _);
         }
     }
 
@@ -25,7 +25,7 @@ public class SpritePlayerImage : SpritePlayer {
 
     public override void Play(string name) {
         base.Play(name);
-        image.sprite = data.GetSprite(animation, k, out _);
+        image.sprite = data.GetSprite(animation, time, out _);
     }
 
     public void SetSpeed(float speed) {

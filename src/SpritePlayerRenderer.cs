@@ -6,9 +6,9 @@ public class SpritePlayerRenderer : SpritePlayer {
     public void Update() {
         base.Update();
         if (renderer != null && data != null) {
-            renderer.sprite = data.GetSprite(animation, k, out var flag);
+            renderer.sprite = data.GetSprite(animation, time, out var flip);
             if (!data.hasFront)
-                renderer.flipX = flag;
+                renderer.flipX = flip;
         }
     }
 
@@ -25,9 +25,9 @@ public class SpritePlayerRenderer : SpritePlayer {
 
     public override void Play(string name) {
         base.Play(name);
-        renderer.sprite = data.GetSprite(animation, k, out var flag);
+        renderer.sprite = data.GetSprite(animation, time, out var flip);
         if (!data.hasFront)
-            renderer.flipX = flag;
+            renderer.flipX = flip;
     }
 
     public void SetSpeed(float speed) {
