@@ -64,14 +64,14 @@ public class ButtonNode : TextNode, IPointerDownHandler, IPointerUpHandler, IPoi
 	}
 
 	void OnRelease() {
-		AudioSource clip = GetComponent<AudioSource>();
-		if (clip != null) {
+		AudioSource source = GetComponent<AudioSource>();
+		if (source != null) {
 			// Read before End so that only the samples actually recorded are sent.
 			int position = Microphone.GetPosition(null);
 			Microphone.End(null);
-			Debug.Log($"Recorded {position} {clip.clip.samples} {clip.clip.channels}");
+			Debug.Log($"Recorded {position} {source.clip.samples} {source.clip.channels}");
 			float[] data = new float[position];
-			clip.clip.GetData(data, 0);
+			source.clip.GetData(data, 0);
 			OutPacket packet = new OutPacket(PacketType.mic);
 			System.IO.BinaryWriter writer = packet.GetWriter();
 			for (int i = 0; i < data.Length; i++) {
@@ -79,8 +79,8 @@ public class ButtonNode : TextNode, IPointerDownHandler, IPointerUpHandler, IPoi
 				writer.Write((sbyte)(data[i] * 127));
 			}
 			Main.instance.GetConnection().Send(packet);
-			Destroy(clip.clip);
-			Destroy(clip);
+			Destroy(source.clip);
+			Destroy(source);
 		}
 		isPressed = false;
 	}

@@ -81,10 +81,10 @@ public class GUINode : MonoBehaviour {
 				Debug.Log("Create GUINode");
 				// An optional "gui" property prefixes the prefab path, falling back to the bare
 				// type name. If no prefab is found, the key is ignored.
-				object props = Props.Get("gui", null);
-				GameObject prefab = Resources.Load((props != null ? props : "") + ((ValueMap)value)["type"].ToString()) as GameObject;
+				object prefix = Props.Get("gui", null);
+				GameObject prefab = Resources.Load((prefix != null ? prefix : "") + ((ValueMap)value)["type"].ToString()) as GameObject;
 				if (prefab == null) {
-					if (props != null) prefab = Resources.Load(((ValueMap)value)["type"].ToString()) as GameObject;
+					if (prefix != null) prefab = Resources.Load(((ValueMap)value)["type"].ToString()) as GameObject;
 					if (prefab == null) return;
 				}
 				GameObject node = Instantiate(prefab);

@@ -82,7 +82,7 @@ public class Main : MonoBehaviour {
         }
 
         foreach (var key in keys) {
-            if (Input.GetKeyDown(key) && !(key.ToString().Length == 1 && IsPointerFocusedInputField())) {
+            if (Input.GetKeyDown(key) && !(key.ToString().Length == 1 && IsInputFieldFocused())) {
                 SendUI();
                 Key(key, true);
                 pressedKeys.Add(key);
@@ -149,10 +149,10 @@ public class Main : MonoBehaviour {
             Loader.Clear(str);
         }
         else if (packet.GetType() == PacketType.mic) {
-            var bytes = packet.GetReader();
+            var reader = packet.GetReader();
             var floats = new float[packet.Available()];
             for (int i = 0; i < floats.Length; i++) {
-                floats[i] = ((sbyte)bytes.ReadByte()) * 0.007874f;
+                floats[i] = ((sbyte)reader.ReadByte()) * 0.007874f;
             }
             micQueue.Enqueue(floats);
         }
@@ -160,8 +160,8 @@ public class Main : MonoBehaviour {
             if (Directory.Exists("packets"))
                 return;
             var key = packet.readString();
-            var reader = packet.GetReader().BaseStream;
-            var value = reader.Position == reader.Length ? null : packet.readValue();
+            var stream = packet.GetReader().BaseStream;
+            var value = stream.Position == stream.Length ? null : packet.readValue();
             Debug.Log("Update pref " + key + " " + value);
             PropsImpl.Set(key, value);
         }
@@ -247,9 +247,9 @@ public class Main : MonoBehaviour {
         lastUI = Time.realtimeSinceStartup;
     }
 
-    static bool IsPointerFocusedInputField() {
-        foreach (var x in Selectable.allSelectablesArray) {
-            if (x is InputField field && field.isFocused) {
+    static bool IsInputFieldFocused() {
+        foreach (var selectable in Selectable.allSelectablesArray) {
+            if (selectable is InputField field && field.isFocused) {
                 return true;
             }
         }

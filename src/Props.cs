@@ -35,10 +35,10 @@ public class Props {
     }
 
     public static void Set(string key, object value) {
-        var strs = PlayerPrefs.HasKey("names") ? new HashSet<string>(PlayerPrefs.GetString("names").Split('\t')) : new HashSet<string>();
+        var keys = PlayerPrefs.HasKey("names") ? new HashSet<string>(PlayerPrefs.GetString("names").Split('\t')) : new HashSet<string>();
         if (value == null) {
             PlayerPrefs.DeleteKey(key);
-            strs.Remove(key);
+            keys.Remove(key);
         }
         else {
             if (value is int)
@@ -51,11 +51,11 @@ public class Props {
                 Debug.LogError("Wrong type found");
                 return;
             }
-            strs.Add(key);
+            keys.Add(key);
         }
 
-        var names = new string[strs.Count];
-        strs.CopyTo(names);
+        var names = new string[keys.Count];
+        keys.CopyTo(names);
         PlayerPrefs.SetString("names", string.Join("\t", names));
         PlayerPrefs.Save();
     }

@@ -8,24 +8,24 @@ public class TCP
 {
 	public static void Destroy()
 	{
-		foreach (KeyValuePair<IPEndPoint, Connection> i in connections)
-			i.Value.Close();
+		foreach (KeyValuePair<IPEndPoint, Connection> pair in connections)
+			pair.Value.Close();
 		connections.Clear();
 	}
 	
 	public static void Update()
 	{
-		foreach (KeyValuePair<IPEndPoint, Connection> i in connections)
-			i.Value.Update();
+		foreach (KeyValuePair<IPEndPoint, Connection> pair in connections)
+			pair.Value.Update();
 	}
 	
-	public static Connection CreateConnection(string ip, int port, Action<IPEndPoint, InPacket> action)
+	public static Connection CreateConnection(string host, int port, Action<IPEndPoint, InPacket> action)
 	{
-		Connection i = new Connection(ip, port, action);
+		Connection connection = new Connection(host, port, action);
 		// A second connection to the same endpoint replaces the first in the map without closing
 		// it.
-		connections[i.GetAddr()] = i;
-		return i;
+		connections[connection.GetAddr()] = connection;
+		return connection;
 	}
 	
 	static Dictionary<IPEndPoint, Connection> connections = new Dictionary<IPEndPoint, Connection>();
@@ -36,12 +36,12 @@ public class TCP
 		IPEndPoint addr;
 		Action<IPEndPoint, InPacket> action;
 		
-		public Connection(string ip, int port, Action<IPEndPoint, InPacket> action)
+		public Connection(string host, int port, Action<IPEndPoint, InPacket> action)
 		{
 			tcpClient = new TcpClient();
 			// Resolve hostname
-			IPAddress[] addrs = Dns.GetHostAddresses(ip);
-			Debug.Log("Get address " + ip + "->" + addrs[0] + ", port " + port);
+			IPAddress[] addrs = Dns.GetHostAddresses(host);
+			Debug.Log("Get address " + host + "->" + addrs[0] + ", port " + port);
 			addr = new IPEndPoint(addrs[0], port);
 			try
 			{
@@ -109,11 +109,11 @@ public class TCP
 					}
 					// Resend
 					if (resend.Count != 0) {
-						Resend i = resend.Peek();
+						Resend next = resend.Peek();
 						// Send may write only part of the packet; offset keeps the rest for later
 						// updates, one packet per update.
-						i.offset += tcpClient.Client.Send(i.packet.GetBuffer(), i.offset, i.packet.GetLength() - i.offset, SocketFlags.None);
-						if (i.offset == i.packet.GetLength())
+						next.offset += tcpClient.Client.Send(next.packet.GetBuffer(), next.offset, next.packet.GetLength() - next.offset, SocketFlags.None);
+						if (next.offset == next.packet.GetLength())
 							resend.Dequeue();
 					}
 				}
