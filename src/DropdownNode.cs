@@ -73,7 +73,7 @@ public class DropdownNode : GUINode {
 	/// <summary>
 	/// Reapplies the selection once an image arrives so the caption shows the loaded sprite.
 	/// </summary>
-	protected override void OnLoadImage(UnityEngine.UI.Image img) {
+	protected override void OnLoadImage(Image img) {
 		Set(new string[] { "sel" }, 0, 0, sel);
 	}
 

@@ -126,11 +126,11 @@ public class GUINode : MonoBehaviour {
 	protected IEnumerator LoadImage(object obj, string name) {
 		string[] names = name.Split(':');
 		yield return Loader.Load(names[0]);
-		UnityEngine.Sprite sprite;
+		Sprite sprite;
 		if (name.EndsWith(".png")) {
-			UnityEngine.Texture2D tex = (UnityEngine.Texture2D)Loader.Get(name);
-			if (tex != null) tex.filterMode = SpriteData.antialiasing ? UnityEngine.FilterMode.Bilinear : UnityEngine.FilterMode.Point;
-			sprite = tex == null ? null : UnityEngine.Sprite.Create(tex, new UnityEngine.Rect(0.0f, 0.0f, tex.width, tex.height), new UnityEngine.Vector2(0.5f, 0.5f));
+			Texture2D tex = (Texture2D)Loader.Get(name);
+			if (tex != null) tex.filterMode = SpriteData.antialiasing ? FilterMode.Bilinear : FilterMode.Point;
+			sprite = tex == null ? null : Sprite.Create(tex, new Rect(0.0f, 0.0f, tex.width, tex.height), new Vector2(0.5f, 0.5f));
 		} else {
 			sprite = ((SpriteData)Loader.Get(names[0])).GetSprite(int.Parse(names[1]));
 		}
@@ -145,7 +145,7 @@ public class GUINode : MonoBehaviour {
 					OnLoadImage(img);
 				}
 			} else if (obj is UnityEngine.UI.Dropdown.OptionData) {
-				UnityEngine.Debug.Log($"DROPDOWN LOADED {sprite}");
+				Debug.Log($"DROPDOWN LOADED {sprite}");
 				((UnityEngine.UI.Dropdown.OptionData)obj).image = sprite;
 				if (sprite != null) {
 					OnLoadImage(null);

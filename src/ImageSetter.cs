@@ -11,7 +11,7 @@ public class ImageSetter : MonoBehaviour, IGUISetter {
 	public bool Set(string[] keys, int offset, int index, object value) {
 		if (keys[offset].Equals("image")) {
 			UnityEngine.UI.Image image = GetComponent<UnityEngine.UI.Image>();
-			UnityEngine.Debug.Log($"ImageSetter.Set {image} {value}");
+			Debug.Log($"ImageSetter.Set {image} {value}");
 			// Runs on Main so deactivating this object does not stop the load.
 			Main.instance.StartCoroutine(LoadImage(image, (string)value));
 			return true;
@@ -26,11 +26,11 @@ public class ImageSetter : MonoBehaviour, IGUISetter {
 	protected IEnumerator LoadImage(object obj, string name) {
 		string[] names = name.Split(':');
 		yield return Loader.Load(names[0]);
-		UnityEngine.Sprite sprite;
+		Sprite sprite;
 		if (name.EndsWith(".png")) {
-			UnityEngine.Texture2D tex = (UnityEngine.Texture2D)Loader.Get(name);
-			if (tex != null) tex.filterMode = SpriteData.antialiasing ? UnityEngine.FilterMode.Bilinear : UnityEngine.FilterMode.Point;
-			sprite = tex == null ? null : UnityEngine.Sprite.Create(tex, new UnityEngine.Rect(0.0f, 0.0f, tex.width, tex.height), new UnityEngine.Vector2(0.5f, 0.5f));
+			Texture2D tex = (Texture2D)Loader.Get(name);
+			if (tex != null) tex.filterMode = SpriteData.antialiasing ? FilterMode.Bilinear : FilterMode.Point;
+			sprite = tex == null ? null : Sprite.Create(tex, new Rect(0.0f, 0.0f, tex.width, tex.height), new Vector2(0.5f, 0.5f));
 		} else {
 			sprite = ((SpriteData)Loader.Get(names[0])).GetSprite(int.Parse(names[1]));
 		}

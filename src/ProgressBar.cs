@@ -9,7 +9,7 @@ public class ProgressBar : GUINode {
 			Main.instance.StartCoroutine(LoadImage(back, (string)value));
 		} else if (keys[offset].Equals("value")) {
 			Image image = contentNode.GetComponent<Image>();
-			image.type = UnityEngine.UI.Image.Type.Filled;
+			image.type = Image.Type.Filled;
 			image.fillMethod = Image.FillMethod.Horizontal;
 			image.fillOrigin = (int)Image.OriginHorizontal.Left;
 			// Integer percent. For example, 40 fills 0.4 of the bar from the left.

@@ -12,14 +12,14 @@ public class TextSetter : MonoBehaviour, IGUISetter {
 			if (text != null) {
 				text.text = value.ToString();
 			} else {
-				UnityEngine.UI.InputField input = GetComponent<InputField>();
+				InputField input = GetComponent<InputField>();
 				input.text = value.ToString();
 			}
 			return true;
 		} else if (keys[offset].Equals("color")) {
 			Text text = GetComponent<Text>();
 			// An invalid colour is ignored, but the key is still consumed.
-			if (UnityEngine.ColorUtility.TryParseHtmlString(value.ToString(), out var newColor)) text.color = newColor;
+			if (ColorUtility.TryParseHtmlString(value.ToString(), out var newColor)) text.color = newColor;
 			return true;
 		} else if (keys[offset].Equals("talign")) {
 			Text text = GetComponent<Text>();
