@@ -62,7 +62,7 @@ public class FileConnection : UnityEngine.MonoBehaviour, BaseConnection {
 				reader.Read(packetData, 0, 4);
 				// Bytes 2 and 3 hold the body length, low byte first. For example, 0x10 0x00 gives
 				// 16 + 4 header bytes = 20.
-				int packetLength = ((packetData[2] | packetData[3] << 8) & 0xffff) + 4;
+				int packetLength = (packetData[2] | packetData[3] << 8) + 4;
 				reader.Read(packetData, 4, packetLength - 4);
 				// RECONNECT packets are read but never delivered.
 				if (packetData[1] != PacketType.reconnect) action(sender, new InPacket(packetData, 0, packetLength));

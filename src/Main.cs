@@ -145,8 +145,7 @@ public class Main : MonoBehaviour {
             canvas.GetComponent<GUINode>().Set(split, 0, type, obj);
         }
         else if (packet.GetType() == PacketType.clearCache) { // RESET
-            var str = packet.readString();
-            Loader.Clear(str);
+            Loader.Clear(packet.readString());
         }
         else if (packet.GetType() == PacketType.mic) {
             var reader = packet.GetReader();

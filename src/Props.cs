@@ -54,9 +54,7 @@ public class Props {
             keys.Add(key);
         }
 
-        var names = new string[keys.Count];
-        keys.CopyTo(names);
-        PlayerPrefs.SetString("names", string.Join("\t", names));
+        PlayerPrefs.SetString("names", string.Join("\t", keys));
         PlayerPrefs.Save();
     }
 

@@ -40,7 +40,7 @@ public class SpriteData {
     public SpriteData(byte[] data) {
         var reader = new BinaryReader(new MemoryStream(data, 0, data.Length));
 
-        var imageLen = reader.ReadUInt16() | (reader.ReadByte() & 0xff) << 16;
+        var imageLen = reader.ReadUInt16() | reader.ReadByte() << 16;
         byte[] bytes = reader.ReadBytes(imageLen);
         var texture = new Texture2D(2, 2);
         texture.filterMode = antialiasing ? FilterMode.Bilinear : FilterMode.Point;
