@@ -57,27 +57,27 @@ public class InPacket {
     }
 
     public object readValue() {
-        byte type = br.ReadByte();
-        if (type == 0) {
+        byte valueType = br.ReadByte();
+        if (valueType == 0) {
             return br.ReadInt32();
-        } else if (type == 1) {
+        } else if (valueType == 1) {
             return br.ReadSingle();
-        } else if (type == 2) {
+        } else if (valueType == 2) {
             return readString();
-        } else if (type == 20) {
+        } else if (valueType == 20) {
             // Array counts are one byte, so at most 255 elements.
             int[] array = new int[br.ReadByte()];
             for (int i = 0; i < array.Length; i++) {
                 array[i] = br.ReadInt32();
             }
             return array;
-        } else if (type == 21) {
+        } else if (valueType == 21) {
             float[] array = new float[br.ReadByte()];
             for (int i = 0; i < array.Length; i++) {
                 array[i] = br.ReadSingle();
             }
             return array;
-        } else if (type == 128) {
+        } else if (valueType == 128) {
             ValueMap valueMap = new ValueMap();
             valueMap.Read(this);
             return valueMap;

@@ -6,11 +6,11 @@ public class OutPacket {
     MemoryStream stream;
     BinaryWriter bw;
 
-    public OutPacket(byte packet) {
+    public OutPacket(byte type) {
         stream = new MemoryStream();
         bw = new BinaryWriter(stream);
         bw.Write((byte)42);
-    	bw.Write(packet);
+    	bw.Write(type);
     	bw.Write((byte)0);
     	bw.Write((byte)0);
     }

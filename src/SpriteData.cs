@@ -13,7 +13,7 @@ public class SpriteData {
 
     public SpriteData() {
         sprites = new Sprite[99];
-        for (int i = 0; i < 99; i++) {
+        for (int i = 0; i < sprites.Length; i++) {
             string path = Application.dataPath + "/../" + i + ".png";
             if (!File.Exists(path))
                 break;
